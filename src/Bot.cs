@@ -308,6 +308,8 @@ namespace LWP
             // Process-wide: POST bodies are sent at once instead of waiting for a 100-Continue
             // reply.
             ServicePointManager.Expect100Continue = false;
+            // Makes legacy code pages such as gb2312 known to Encoding.GetEncoding.
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
         }
         public Bot()
         {
