@@ -9,6 +9,8 @@ namespace LWP.Tests
     {
         string type, body;
         readonly Server server;
+        readonly Bot bot = new Bot();
+        readonly Uri uri;
 
         public PostTests()
         {
@@ -20,6 +22,7 @@ namespace LWP.Tests
                 c.Response.ContentType = "text/html; charset=gb2312";
                 c.Response.OutputStream.Write(answer, 0, answer.Length);
             });
+            uri = new Uri(server.Url("/post"));
         }
 
         public void Dispose()
@@ -35,8 +38,6 @@ namespace LWP.Tests
         [Fact]
         public void PostsUrlEncodedAndJsonAndDecodesTheAnswerByItsCharset()
         {
-            Bot bot = new Bot();
-            Uri uri = new Uri(server.Url("/post"));
 
             bot.Post(uri, new List<HtmlPostField> { Field("q", "a é"), Field("n", "1") });
             Assert.Equal("application/x-www-form-urlencoded", type);
@@ -51,8 +52,6 @@ namespace LWP.Tests
         [Fact]
         public void PostsMultipartWithTheFileNameAndContent()
         {
-            Bot bot = new Bot();
-            Uri uri = new Uri(server.Url("/upload"));
             string path = Path.GetTempFileName();
             File.WriteAllText(path, "file content");
             try
@@ -77,8 +76,6 @@ namespace LWP.Tests
         [Fact]
         public void RejectsAnUnreadableFileAndAnUnknownEnctype()
         {
-            Bot bot = new Bot();
-            Uri uri = new Uri(server.Url("/upload"));
             List<HtmlPostField> missing = new List<HtmlPostField> {
                 Field("doc", Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString()), true)
             };
