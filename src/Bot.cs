@@ -50,7 +50,7 @@ namespace LWP
         private int timeout = -1;
 
         /// <summary>
-        /// Read only by Get when the response has no Content-Encoding; Post does not use it.
+        /// Read only by Get when the response has no known charset; Post does not use it.
         /// </summary>
         public Encoding DefaultEncoding = null;
         #endregion
@@ -412,6 +412,7 @@ namespace LWP
 
                     // The Uri there can be relative to the response Uri.
                     Uri fake_uri = new Uri(resp.ResponseUri, value);
+                    resp.Close();
                     HttpWebRequest nrw = WebRequest.Create(fake_uri.ToString())
                                             as HttpWebRequest;
                     // During Get and Post, InvalidOldData has already run, so CurrentUri is null
@@ -433,7 +434,7 @@ namespace LWP
                     }
                     resp = nrw.GetResponse() as HttpWebResponse;
                     // The ref parameter is replaced by each hop's response, so the caller ends
-                    // with the final destination.
+                    // with the final destination; each hop's own response is closed above.
                     ProcessResponse(ref resp, origin, redirects + 1);
 
                     return;
@@ -663,12 +664,18 @@ namespace LWP
                 HttpWebResponse resp = req.GetResponse() as HttpWebResponse;
                 ProcessResponse(ref resp);
                 StreamReader reader = null;
-                // The name comes from the Content-Encoding header; without it DefaultEncoding is
-                // used, else StreamReader's UTF-8 default with byte-order-mark detection.
-                if (resp.ContentEncoding != null
-                    && resp.ContentEncoding.Length > 0)
+                // The name comes from the charset in Content-Type; without it, or with a name that
+                // is not known, DefaultEncoding is used, else StreamReader's UTF-8 default with
+                // byte-order-mark detection.
+                Encoding e = null;
+                Match m = Regex.Match(resp.ContentType, @"\scharset=([^;\s]+)", RegexOptions.IgnoreCase);
+                if (m.Success)
                 {
-                    Encoding e = Encoding.GetEncoding(resp.ContentEncoding);
+                    try { e = Encoding.GetEncoding(m.Groups[1].Value); }
+                    catch (Exception) { }
+                }
+                if (e != null)
+                {
                     reader = new StreamReader(resp.GetResponseStream(), e);
                 }
                 else
@@ -684,6 +691,7 @@ namespace LWP
                 }
 
                 string content = reader.ReadToEnd();
+                reader.Close();
                 doc_content = content;
                 last_resp = resp;
             }
@@ -732,6 +740,7 @@ namespace LWP
         public byte[] GetRawBytes(Uri uri, int max_size)
         {
             DateTime start_at = DateTime.Now;
+            HttpWebResponse resp = null;
             try
             {
                 if (uri == null)
@@ -749,7 +758,7 @@ namespace LWP
                 // and the current page is sent as Referer.
                 InitRequest(req);
 
-                HttpWebResponse resp = req.GetResponse() as HttpWebResponse;
+                resp = req.GetResponse() as HttpWebResponse;
                 ProcessResponse(ref resp);
                 Stream stream = resp.GetResponseStream();
 
@@ -768,12 +777,12 @@ namespace LWP
                         break; // Exceed the limit.
                     }
                 }
-                resp.Close();
 
                 return ret.ToArray();
             }
             finally
             {
+                if (resp != null) resp.Close();
                 DoLog(uri, "GET", start_at, DateTime.Now);
             }
         }
@@ -908,7 +917,9 @@ namespace LWP
                     byte[] cnt = Encoding.ASCII.GetBytes(cont);
                     req.ContentLength = cnt.Length;
 
-                    req.GetRequestStream().Write(cnt, 0, cnt.Length);
+                    Stream stream = req.GetRequestStream();
+                    stream.Write(cnt, 0, cnt.Length);
+                    stream.Close();
                 }
                 else if (enctype.ToLower() == "json")
                 {
@@ -920,7 +931,9 @@ namespace LWP
                     byte[] cnt = Encoding.UTF8.GetBytes(cont);
                     req.ContentLength = cnt.Length;
 
-                    req.GetRequestStream().Write(cnt, 0, cnt.Length);
+                    Stream stream = req.GetRequestStream();
+                    stream.Write(cnt, 0, cnt.Length);
+                    stream.Close();
                 }
                 else
                 {
@@ -991,7 +1004,9 @@ namespace LWP
                     byte[] bufs = ms.ToArray();
                     // HttpWebRequest needs ContentLength before the request stream is opened.
                     req.ContentLength = bufs.Length;
-                    req.GetRequestStream().Write(bufs, 0, bufs.Length);
+                    Stream stream = req.GetRequestStream();
+                    stream.Write(bufs, 0, bufs.Length);
+                    stream.Close();
                 }
 
                 HttpWebResponse resp = req.GetResponse() as HttpWebResponse;
@@ -1034,6 +1049,7 @@ namespace LWP
                 }
 
                 string content = reader.ReadToEnd();
+                reader.Close();
                 doc_content = content;
                 last_resp = resp;
             }
