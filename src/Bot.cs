@@ -384,19 +384,19 @@ namespace LWP
         }
         private void ProcessResponse(ref HttpWebResponse resp, Uri origin, int redirects)
         {
-            WebHeaderCollection Headers = resp.Headers;
-            int len = Headers.Count;
+            WebHeaderCollection headers = resp.Headers;
+            int len = headers.Count;
             int k = 0;
 
             // Cookies of this hop are stored before the Location loop below, so the redirected
             // request built by InitRequest already carries them.
             for (k = 0; k < len; k++)
             {
-                string name = Headers.AllKeys[k];
+                string name = headers.AllKeys[k];
                 if (name.ToLower() == "set-cookie"
                     || name.ToLower() == "set-cookie2")
                 {
-                    string cn = Headers.Get(k);
+                    string cn = headers.Get(k);
                     if (Cookies != null) Cookies.SetCookie2(resp.ResponseUri, cn);
                 }
             }
@@ -405,34 +405,34 @@ namespace LWP
             {
                 // Any response with a Location header is followed, whatever its status code, and
                 // only the first such header counts.
-                string name = Headers.AllKeys[k];
+                string name = headers.AllKeys[k];
                 if (name.ToLower() == "location")
                 {
-                    string value = Headers[k];
+                    string value = headers[k];
 
                     // The Uri there can be relative to the response Uri.
-                    Uri fake_uri = new Uri(resp.ResponseUri, value);
+                    Uri next_uri = new Uri(resp.ResponseUri, value);
                     resp.Close();
-                    HttpWebRequest nrw = WebRequest.Create(fake_uri.ToString())
+                    HttpWebRequest next_req = WebRequest.Create(next_uri.ToString())
                                             as HttpWebRequest;
                     // During Get and Post, InvalidOldData has already run, so CurrentUri is null
                     // here and redirect hops carry no Referer.
-                    InitRequest(nrw);
+                    InitRequest(next_req);
                     // redirects counts hops already followed; with the request's default
                     // MaximumAutomaticRedirections of 50, the 51st Location throws before anything
                     // is sent.
-                    if (redirects >= nrw.MaximumAutomaticRedirections)
+                    if (redirects >= next_req.MaximumAutomaticRedirections)
                     {
                         throw new WebException("Too many automatic redirections were attempted.",
                             WebExceptionStatus.ProtocolError);
                     }
                     if (origin == null
-                        || Uri.Compare(fake_uri, origin, UriComponents.SchemeAndServer,
+                        || Uri.Compare(next_uri, origin, UriComponents.SchemeAndServer,
                             UriFormat.Unescaped, StringComparison.OrdinalIgnoreCase) != 0)
                     {
-                        nrw.Headers.Remove(HttpRequestHeader.Authorization);
+                        next_req.Headers.Remove(HttpRequestHeader.Authorization);
                     }
-                    resp = nrw.GetResponse() as HttpWebResponse;
+                    resp = next_req.GetResponse() as HttpWebResponse;
                     // The ref parameter is replaced by each hop's response, so the caller ends
                     // with the final destination; each hop's own response is closed above.
                     ProcessResponse(ref resp, origin, redirects + 1);
@@ -601,9 +601,9 @@ namespace LWP
             // Forms keep document order, which GetFormByOrder indexes into.
             doc_forms = new HtmlForm[d_forms.Count];
             int idx = 0;
-            foreach (HtmlNode to in d_forms)
+            foreach (HtmlNode node in d_forms)
             {
-                doc_forms[idx++] = new HtmlForm(to, this);
+                doc_forms[idx++] = new HtmlForm(node, this);
             }
         }
         /// <summary>
@@ -834,9 +834,9 @@ namespace LWP
                     {
                         re += "%";
                         // e.g. byte 0xC3 (195): 195 / 16 = 12 gives "C", 195 % 16 = 3 gives "3".
-                        int l = ci / 16;
-                        int h = ci % 16;
-                        re += UrlEncodeHelper(l) + UrlEncodeHelper(h);
+                        int high = ci / 16;
+                        int low = ci % 16;
+                        re += UrlEncodeHelper(high) + UrlEncodeHelper(low);
                     }
                 }
             }
