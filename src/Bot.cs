@@ -338,8 +338,8 @@ namespace LWP
 
             if (TimeOut > 0)
             {
-                // User the scale value which described as an hack of .NET SDK.
-                request.Timeout = TimeOut * MaxConnPerPoint;
+                // Seconds to milliseconds.
+                request.Timeout = TimeOut * 1000;
             }
 
             if (Proxy != null)
@@ -1073,7 +1073,7 @@ namespace LWP
                 if (url == null) url = "";
                 // FILETIME counts 100 ns ticks, so 1.5 s is 15,000,000 ticks, logged as 1500.
                 long interval = end_at.ToFileTimeUtc() - start_at.ToFileTimeUtc();
-                interval /= 10000; // In milli-seconds
+                interval /= TimeSpan.TicksPerMillisecond; // In milli-seconds
 
                 // One line per request: method, URL and milliseconds, separated by tabs.
                 File.AppendAllText(log_fn, method + "\t" + url
